@@ -61,8 +61,7 @@ namespace Autodesk.Map.IM.Data.Jobs3
 				.Select(row => new JobPerimeter(_conn, Geometry.FromWkb((byte[])row[4]), (PerimeterType)Convert.ToInt32(row[1]), null, _conn.FeatureClasses.GetValueOrDefault(Convert.ToInt64(row[3])))
 				{
 					ID = Convert.ToInt64(row[0]),
-					TopologyID = Convert.ToInt64(row[2]),
-					FeatureClassID = Convert.ToInt64(row[3])
+					TopologyID = Convert.ToInt64(row[2])
 				}).ToList();
 		}
 
@@ -106,7 +105,6 @@ namespace Autodesk.Map.IM.Data.Jobs3
 			JobPerimeterType = new JobPerimeterType { Type = type };
 			TopologyID = topology?.ID ?? -1;
 			FeatureClass = featureClass;
-			FeatureClassID = featureClass?.ID ?? -1;
 		}
 
 		public long ID { get; internal set; }
@@ -119,7 +117,7 @@ namespace Autodesk.Map.IM.Data.Jobs3
 
 		public FeatureClass FeatureClass { get; }
 
-		public long FeatureClassID { get; internal set; }
+		public long FeatureClassID => FeatureClass?.ID ?? -1;
 
 		public void Create()
 		{
