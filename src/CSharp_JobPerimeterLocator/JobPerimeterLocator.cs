@@ -183,7 +183,7 @@ namespace Autodesk.Map.IM.JobPerimeterLocator
 			using (Command cmd = new Command(sql, _conn))
 			{
 				DataParameter param = new DataParameter("perimeterFC_ID", DbDataType.eLONG, System.Data.ParameterDirection.Input);
-				param.Value = ((Topology)areaTopo).DefiningFeatureClasses[0].PerimeterFeatureClassID;
+				param.Value = areaTopo.DefiningFeatureClasses[0].PerimeterFeatureClassID;
 				cmd.Parameters.Add(param);
 				param = new DataParameter("jobID", DbDataType.eLONG, System.Data.ParameterDirection.Input);
 				param.Value = _conn.Jobs.Selected.ID;
