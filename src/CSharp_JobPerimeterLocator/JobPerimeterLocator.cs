@@ -106,8 +106,7 @@ namespace Autodesk.Map.IM.JobPerimeterLocator
 					geometries.Add(singlePolygon.Geometry);
 				}
 			}
-			Geometry result = _spatialService.UnionPolygon(geometries);
-			return result;
+			return _spatialService.UnionPolygon(geometries);
 		}
 			
 		/// <summary>
