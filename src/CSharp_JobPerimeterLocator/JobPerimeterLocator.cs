@@ -172,7 +172,7 @@ namespace Autodesk.Map.IM.JobPerimeterLocator
 
 				SdoRelateParameter sdoParameter = new SdoRelateParameter(SDOStruct);
 
-				features = QueryService.GetFeaturesInteractedWithPerimeter(areaTopo.PolygonClass, _conn.Jobs.Selected.ID, 1, sdoParameter, true);
+				features = QueryService.GetFeaturesInteractedWithPerimeter(areaTopo.PolygonClass, _conn.Jobs.Selected.ID, (int)PerimeterType.Default, sdoParameter, true);
 			}
 
 			//get the max buffer for Cross Job topology
